@@ -199,6 +199,40 @@ namespace GarreRel.FateMinecraftAnvil
                 + ", value=" + item.value + ").");
         }
 
+        /// <summary>
+        /// Registers another item built from the Portable Anvil row: a copy under its own refId,
+        /// name, description, type and value, or the row that already has that refId. Null while
+        /// the anvil itself cannot be registered.
+        /// </summary>
+        internal static ItemData RegisterVariant(string refId, string displayName, string description, ItemType itemType, int value)
+        {
+            EnsureRegistered();
+            if (Data == null)
+            {
+                return null;
+            }
+            FateDB db = SingletonBehaviour<FateDB>.Instance;
+            AccessTools.FieldRef<FateDB, ItemData[]> allItemsRef = AccessTools.FieldRefAccess<FateDB, ItemData[]>("allItems");
+            ItemData[] items = allItemsRef(db);
+            foreach (ItemData candidate in items)
+            {
+                if (candidate != null && candidate.refId == refId)
+                {
+                    return candidate;
+                }
+            }
+            ItemData item = UnityEngine.Object.Instantiate(Data);
+            item.name = "Item_" + refId;
+            item.displayName = displayName;
+            item.refId = refId;
+            item.description = description;
+            item.itemType = itemType;
+            item.value = value;
+            allItemsRef(db) = new List<ItemData>(items) { item }.ToArray();
+            AccessTools.FieldRefAccess<FateDB, int>("allItemsGameVersionIndex")(db) = -1;
+            return item;
+        }
+
         private static void EnsureIconSprite(FateDB db)
         {
             // If a sprite named like the icon is already stashed, nothing is added, so repeated

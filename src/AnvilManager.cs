@@ -955,6 +955,27 @@ namespace GarreRel.FateMinecraftAnvil
             return false;
         }
 
+        public static float MouseScroll()
+        {
+            // This frame's wheel movement: the Input System mouse's scroll y when there is a
+            // mouse, otherwise the legacy Input.mouseScrollDelta, and 0 when both throw.
+            try
+            {
+                Type mouseType = FindInputType("UnityEngine.InputSystem.Mouse", "Unity.InputSystem");
+                PropertyInfo currentProperty = mouseType != null ? mouseType.GetProperty("current", BindingFlags.Public | BindingFlags.Static) : null;
+                object mouse = currentProperty != null ? currentProperty.GetValue(null) : null;
+                if (mouse != null)
+                {
+                    object scroll = mouse.GetType().GetProperty("scroll").GetValue(mouse);
+                    object value = scroll.GetType().GetMethod("ReadValue", Type.EmptyTypes).Invoke(scroll, null);
+                    return (float)value.GetType().GetField("y").GetValue(value);
+                }
+            }
+            catch (Exception) { }
+            try { return Input.mouseScrollDelta.y; }
+            catch (Exception) { return 0f; }
+        }
+
         static bool GetMouseButtonState(int button, string propertyName, int legacyState)
         {
             // Button 0 is left, 1 right, anything else middle. When an Input System mouse exists
