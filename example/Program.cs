@@ -229,7 +229,7 @@ public sealed class Host
         Merchant = new GameObject("Merchant_" + type).AddComponent<Merchant>();
         Merchant.merchantType = type;
         Merchant.Level = level;
-        Merchant.CharacterName = type + " merchant";
+        Merchant.CharacterName = "Trader " + type;
         Merchant.GenerateItemInventory();
         for (int i = 0; i < Merchant.inventory.Count; i++)
         {

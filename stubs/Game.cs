@@ -222,7 +222,11 @@ namespace Tableflip
 
         public override void Interact(Character user)
         {
-            if (user.AddItemToInventory(item, AddItemReason.Pickup, -1, false)) UnityEngine.Object.Destroy(gameObject);
+            if (!user.AddItemToInventory(item, AddItemReason.Pickup, -1, false)) return;
+            UnityEngine.Object.Destroy(gameObject);
+            // An open inventory screen shows the picked-up item at once.
+            InventoryUI screen = SingletonBehaviour<PlayerUI>.Instance?.InventoryUI;
+            if (screen != null && screen.gameObject.activeSelf) screen.UpdateInventory(Player.PlayerChar, false, false);
         }
     }
 
