@@ -31,7 +31,7 @@ namespace Tests
             {
                 game.Keep = true;
                 root = game.Root;
-                cfg = Path.Combine(root, "config", Plugin.PluginGuid + ".cfg");
+                cfg = TestGame.CfgFile(root);
                 Assert.Contains("ANVIL_START", game.Output);
                 string text = File.ReadAllText(cfg);
                 foreach (string entry in new[] { "AnvilPrice = 45000", "BookStock = 2", "BaseCost = 2500", "PerStatCost = 1000", "PerPointCost = 100",
@@ -102,9 +102,7 @@ namespace Tests
         public void Placement_RefusesTooFarThenPlacesRotatedAndUsesTheItem()
         {
             using TestGame game = new TestGame();
-            Item anvil = game.Give(AnvilItem.RefId);
-            game.Run("frames 40", "inv open");
-            game.ClickItem(anvil, "right");
+            game.StartPlacement();
             Assert.True(AnvilManager.Instance.IsPlacing);
             game.Run("key R", "left click 1950 540");
             Assert.True(AnvilManager.Instance.IsPlacing);
@@ -121,9 +119,7 @@ namespace Tests
         public void Placement_IgnoresClicksWhilePausedAndEscCancelsKeepingTheItem()
         {
             using TestGame game = new TestGame();
-            Item anvil = game.Give(AnvilItem.RefId);
-            game.Run("frames 40", "inv open");
-            game.ClickItem(anvil, "right");
+            Item anvil = game.StartPlacement();
             game.Run("pause", "left click 1160 540");
             Assert.True(AnvilManager.Instance.IsPlacing);
             Assert.True(game.File == null || game.File.anvils.Count == 0);
@@ -171,7 +167,7 @@ namespace Tests
             game.Run("left click 1060 640");
             AnvilRecord record = game.File.anvils.Single();
             Assert.Equal(new[] { 14f, 5f }, new[] { record.x, record.z });
-            Assert.Contains("\"x\":14", File.ReadAllText(Path.Combine(game.Root, "save", "FateMinecraftAnvils_1001.json")));
+            Assert.Contains("\"x\":14", File.ReadAllText(game.SaveFile));
             Assert.Equal(14f, Object.FindObjectsOfType<PlacedAnvilInteractable>().Single().transform.position.x);
         }
 
@@ -212,13 +208,13 @@ namespace Tests
             Assert.Contains(game.Player.inventory, i => i.itemBaseName == "Ruby");
             Assert.DoesNotContain(sword, game.Player.inventory);
             Assert.Equal(4, game.File.anvils.Single().usesLeft);
-            Assert.Contains("\"usesLeft\":4", File.ReadAllText(Path.Combine(game.Root, "save", "FateMinecraftAnvils_1001.json")));
+            Assert.Contains("\"usesLeft\":4", File.ReadAllText(game.SaveFile));
         }
 
         [Fact]
         public void Forge_TheLastUseBreaksTheAnvilWhenTheWindowCloses()
         {
-            using TestGame game = new TestGame(beforeStart: root => File.WriteAllText(Path.Combine(root, "config", Plugin.PluginGuid + ".cfg"), "[Anvil]\nMaxUses = 1\n"));
+            using TestGame game = new TestGame(beforeStart: root => File.WriteAllText(TestGame.CfgFile(root), "[Anvil]\nMaxUses = 1\n"));
             game.OpenAnvil();
             Put(game, 1, Named(game, "War Axe"));
             Put(game, 2, Named(game, "Ruby Ring"));
@@ -238,7 +234,7 @@ namespace Tests
             Item axe = Named(game, "War Axe");
             Put(game, 1, axe);
             Put(game, 2, Named(game, "Ruby Ring"));
-            while (game.Player.inventory.Count < game.Player.inventoryCapacity) game.Give("Potion_Health");
+            game.FillInventory();
             game.ClickElement("Slot3");
             Assert.Equal("War Axe", game.Text("Name3"));
             Assert.DoesNotContain(axe, game.Player.inventory);

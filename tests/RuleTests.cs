@@ -14,13 +14,11 @@ namespace Tests
 {
     public class RuleTests
     {
-        private static string SaveFile(TestGame game) { return Path.Combine(game.Root, "save", "FateMinecraftAnvils_1001.json"); }
-
         [Fact]
         public void Forge_CostFollowsTheConfigValues()
         {
             // War Axe takes Ruby Ring's 2 lines and 5 points: (1000 + 2*200 + 5*10) * 50% = 725.
-            using TestGame game = new TestGame(beforeStart: root => File.WriteAllText(Path.Combine(root, "config", Plugin.PluginGuid + ".cfg"),
+            using TestGame game = new TestGame(beforeStart: root => File.WriteAllText(TestGame.CfgFile(root),
                 "[Forge]\nBaseCost = 1000\nPerStatCost = 200\nPerPointCost = 10\nMovedValuePercent = 0\nExistingValuePercent = 0\nCostPercent = 50\n"));
             game.OpenAnvil();
             JobTests.Put(game, 1, JobTests.Named(game, "War Axe"));
@@ -84,7 +82,7 @@ namespace Tests
             Assert.Empty(Object.FindObjectsOfType<PlacedAnvilInteractable>());
             game.PlaceAnvil();
             Assert.Single(game.File.anvils);
-            Assert.Contains("\"x\":10", File.ReadAllText(SaveFile(game)));
+            Assert.Contains("\"x\":10", File.ReadAllText(game.SaveFile));
         }
 
         [Fact]
@@ -92,7 +90,7 @@ namespace Tests
         {
             using TestGame game = new TestGame();
             game.OpenAnvil();
-            while (game.Player.inventory.Count < game.Player.inventoryCapacity) game.Give("Potion_Health");
+            game.FillInventory();
             game.ClickElement("PickUpButton");
             Assert.Null(AnvilItem.FindInInventory(game.Player));
             Assert.Empty(game.File.anvils);

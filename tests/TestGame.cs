@@ -38,6 +38,9 @@ namespace Tests
         public Player Player { get { return Host.Player; } }
         public PlayerStatus Status { get { return SingletonBehaviour<PlayerStatus>.Instance; } }
         public AnvilSaveFile File { get { return AnvilManager.Instance.File; } }
+        public string SaveFile { get { return Path.Combine(Root, "save", "FateMinecraftAnvils_1001.json"); } }
+
+        public static string CfgFile(string root) { return Path.Combine(root, "config", Plugin.PluginGuid + ".cfg"); }
 
         public void Run(params string[] commands) { foreach (string c in commands) Host.Run(c); }
 
@@ -46,6 +49,11 @@ namespace Tests
             Item item = refId == AnvilItem.RefId ? AnvilItem.Create() : new Item(Host.Db.Get(refId));
             Player.AddItemToInventory(item, AddItemReason.Pickup, -1, false);
             return item;
+        }
+
+        public void FillInventory()
+        {
+            while (Player.inventory.Count < Player.inventoryCapacity) Give("Potion_Health");
         }
 
         public int Index(Item item) { return Player.inventory.IndexOf(item); }
@@ -60,22 +68,29 @@ namespace Tests
         public void Click(string button, Vector2 at) { Run(button + " click " + at.x + " " + at.y); }
         public void ClickItem(Item item, string button = "left") { Click(button, Centre(Host.ItemUi(Index(item)).RectTransform)); }
 
+        public void ClickElement(string name) { Click("left", ElementCentre(name)); }
         public RectTransform Element(string name)
         {
             RectTransform root = UnityEngine.Object.FindObjectsOfType<RectTransform>().First(r => r.name == "FATE_AnvilWindow");
             return root.GetComponentsInChildren<RectTransform>().First(r => r.name == name && r.transform.parent == root);
         }
 
-        public void ClickElement(string name) { Click("left", Centre(Element(name))); }
         public string Text(string name) { return Element(name).GetComponentInChildren<TextMeshProUGUI>().text; }
         public Vector2 ElementCentre(string name) { return Centre(Element(name)); }
 
-        /// <summary>Opens the inventory and places a Portable Anvil 10 units east of the player.</summary>
-        public void PlaceAnvil()
+        /// <summary>Opens the inventory and right-clicks a Portable Anvil, which starts placement.</summary>
+        public Item StartPlacement()
         {
             Item anvil = AnvilItem.FindInInventory(Player) ?? Give(AnvilItem.RefId);
             Run("frames 40", "inv open");
             ClickItem(anvil, "right");
+            return anvil;
+        }
+
+        /// <summary>Places a Portable Anvil 10 units east of the player.</summary>
+        public void PlaceAnvil()
+        {
+            StartPlacement();
             Run("left click 1160 540");
         }
 
