@@ -900,11 +900,12 @@ namespace GarreRel.FateMinecraftAnvil
                 PropertyInfo currentProperty = mouseType != null ? mouseType.GetProperty("current", BindingFlags.Public | BindingFlags.Static) : null;
                 object mouse = currentProperty != null ? currentProperty.GetValue(null) : null;
                 PropertyInfo positionProperty = mouse != null ? mouse.GetType().GetProperty("position") : null;
-                object value = positionProperty != null ? positionProperty.GetValue(mouse) : null;
+                object control = positionProperty != null ? positionProperty.GetValue(mouse) : null;
+                object value = control != null ? control.GetType().GetMethod("ReadValue", Type.EmptyTypes).Invoke(control, null) : null;
                 if (value != null)
                 {
-                    float x = (float)value.GetType().GetProperty("x").GetValue(value);
-                    float y = (float)value.GetType().GetProperty("y").GetValue(value);
+                    float x = (float)value.GetType().GetField("x").GetValue(value);
+                    float y = (float)value.GetType().GetField("y").GetValue(value);
                     return new Vector3(x, y, 0f);
                 }
             }

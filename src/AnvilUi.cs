@@ -78,7 +78,7 @@ namespace GarreRel.FateMinecraftAnvil
         private static bool slotDragging;
         /// <summary>
         /// Set by RefreshInventory and consumed by ApplyInventoryRefresh during Tick, so several
-        /// changes in one frame cause a single inventory rebuild.
+        /// changes in one frame cause a single inventory rebuild; ForceClose consumes it at once.
         /// </summary>
         private static bool inventoryDirty;
         /// <summary>
@@ -630,6 +630,7 @@ namespace GarreRel.FateMinecraftAnvil
                 }
             }
             RefreshInventory();
+            ApplyInventoryRefresh();
             Plugin.Log?.LogInfo("ANVIL_CLOSE: returnedItems=" + returnItems + " closeInventory=" + closeInventory + ".");
         }
 
@@ -718,7 +719,7 @@ namespace GarreRel.FateMinecraftAnvil
 
         /// <summary>
         /// Only marks the inventory view as stale; the rebuild waits for ApplyInventoryRefresh
-        /// inside Tick.
+        /// inside Tick or ForceClose.
         /// </summary>
         private static void RefreshInventory()
         {

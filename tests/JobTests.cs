@@ -116,6 +116,18 @@ namespace Tests
         }
 
         [Fact]
+        public void Placement_FollowsTheInputSystemMouse()
+        {
+            using TestGame game = new TestGame();
+            game.StartPlacement();
+            UnityEngine.InputSystem.Mouse.current = new UnityEngine.InputSystem.Mouse();
+            UnityEngine.InputSystem.Mouse.current.position.Value = new Vector2(1160f, 540f);
+            game.Run("left click 1950 540");
+            Assert.False(AnvilManager.Instance.IsPlacing);
+            Assert.Equal(10f, game.File.anvils.Single().x);
+        }
+
+        [Fact]
         public void Placement_IgnoresClicksWhilePausedAndEscCancelsKeepingTheItem()
         {
             using TestGame game = new TestGame();

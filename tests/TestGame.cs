@@ -105,6 +105,7 @@ namespace Tests
         {
             if (AnvilUi.IsOpen) AnvilUi.ForceClose(false, false);
             Host.Quit();
+            UnityEngine.InputSystem.Mouse.current = null;
             Console.SetOut(console);
             Reset(typeof(AnvilItem), "registered", false);
             Reset(typeof(AnvilItem), "<Data>k__BackingField", null);
