@@ -2,7 +2,7 @@
  * Stores the placed anvils for each save slot as a JSON file in Unity's persistent data folder,
  * and reads them back. In memory the records live in AnvilSaveFile and AnvilRecord, while disk I/O
  * goes through the DataContract mirror types: AnvilJsonFor converts and serializes, and
- * AnvilJsonSandbox parses. Load prefers the DataContract form, falls back to JsonUtility and
+ * ParseAnvilJson parses. Load prefers the DataContract form, falls back to JsonUtility and
  * returns an empty save when the file is missing or blank. Save writes a .tmp file, parses it back
  * and compares it with the source before replacing the real file. A save that fails that check
  * never touches the existing file.
@@ -129,19 +129,19 @@ namespace GarreRel.FateMinecraftAnvil
                     return file;
                 }
 
-                AnvilSaveJson sandbox = null;
-                // Malformed JSON leaves sandbox null. That null, or a missing anvils array, drops
+                AnvilSaveJson stored = null;
+                // Malformed JSON leaves stored null. That null, or a missing anvils array, drops
                 // through to the JsonUtility fallback below.
-                try { sandbox = AnvilJsonSandbox(json); } catch (Exception) { sandbox = null; }
-                if (sandbox != null && sandbox.anvils != null)
+                try { stored = ParseAnvilJson(json); } catch (Exception) { stored = null; }
+                if (stored != null && stored.anvils != null)
                 {
                     // A file that names a different slot gives an empty save instead of that
                     // slot's anvils. A blank stored key is accepted.
-                    if (!string.IsNullOrEmpty(sandbox.slotKey) && sandbox.slotKey != slotKey)
+                    if (!string.IsNullOrEmpty(stored.slotKey) && stored.slotKey != slotKey)
                     {
                         return file;
                     }
-                    foreach (AnvilRecordJson r in sandbox.anvils)
+                    foreach (AnvilRecordJson r in stored.anvils)
                     {
                         if (r == null)
                         {
@@ -212,7 +212,7 @@ namespace GarreRel.FateMinecraftAnvil
                 AnvilSaveJson check;
                 try
                 {
-                    check = AnvilJsonSandbox(File.ReadAllText(temp));
+                    check = ParseAnvilJson(File.ReadAllText(temp));
                 }
                 catch (Exception readBack)
                 {
@@ -275,7 +275,7 @@ namespace GarreRel.FateMinecraftAnvil
             }
             finally
             {
-                // The *.tmp sandbox never outlives a save attempt.
+                // The *.tmp file never outlives a save attempt.
                 if (temp != null)
                 {
                     // Cleanup errors are ignored, so they cannot override the result Save is
@@ -323,23 +323,23 @@ namespace GarreRel.FateMinecraftAnvil
                 };
             }
             var serializer = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(AnvilSaveJson));
-            using (var sandbox = new System.IO.MemoryStream())
+            using (var stream = new System.IO.MemoryStream())
             {
-                serializer.WriteObject(sandbox, json);
+                serializer.WriteObject(stream, json);
                 // The serializer writes UTF-8 bytes into the memory stream, and they are decoded
                 // here into the string Save writes to disk.
-                return System.Text.Encoding.UTF8.GetString(sandbox.ToArray());
+                return System.Text.Encoding.UTF8.GetString(stream.ToArray());
             }
         }
 
-        private static AnvilSaveJson AnvilJsonSandbox(string json)
+        private static AnvilSaveJson ParseAnvilJson(string json)
         {
             var serializer = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(AnvilSaveJson));
-            using (var sandbox = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)))
+            using (var stream = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(json)))
             {
                 // The as-cast gives null for an unexpected object type. Malformed JSON throws
                 // instead, and both callers catch that.
-                return serializer.ReadObject(sandbox) as AnvilSaveJson;
+                return serializer.ReadObject(stream) as AnvilSaveJson;
             }
         }
     }
