@@ -1580,7 +1580,7 @@ namespace GarreRel.FateMinecraftAnvil
             }
             // Gold is charged only when at least one line moves. For example a gems-only forge has
             // plan.count 0 and costs 0, so the affordability check is skipped.
-            uint cost = (uint)(plan.count > 0 ? plan.cost : 0);
+            uint cost = plan.count > 0 ? plan.cost : 0;
             if (cost > 0u && !status.CanAfford(cost))
             {
                 SetStatus("Not enough gold. This forge costs " + cost + " gold.", true);
