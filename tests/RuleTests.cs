@@ -1,5 +1,5 @@
 /*
- * The rules the jobs rest on, where they can go wrong: the forge's cost and stat merge, the
+ * The rules the features rest on, where they can go wrong: the forge's cost and stat merge, the
  * gold check, the save's slot key and a damaged save file, and a pick-up with a full inventory.
  */
 using System.Collections.Generic;
@@ -21,8 +21,8 @@ namespace Tests
             using TestGame game = new TestGame(beforeStart: root => File.WriteAllText(TestGame.CfgFile(root),
                 "[Forge]\nBaseCost = 1000\nPerStatCost = 200\nPerPointCost = 10\nMovedValuePercent = 0\nExistingValuePercent = 0\nCostPercent = 50\n"));
             game.OpenAnvil();
-            JobTests.Put(game, 1, JobTests.Named(game, "War Axe"));
-            JobTests.Put(game, 2, JobTests.Named(game, "Ruby Ring"));
+            FeatureTests.Put(game, 1, FeatureTests.Named(game, "War Axe"));
+            FeatureTests.Put(game, 2, FeatureTests.Named(game, "Ruby Ring"));
             Assert.StartsWith("725 ", game.Text("Info").Split("Cost: ")[1]);
         }
 
@@ -31,11 +31,11 @@ namespace Tests
         {
             using TestGame game = new TestGame();
             game.OpenAnvil();
-            Item sword = JobTests.Named(game, "Iron Sword"), helm = game.Give("Helm_Iron");
+            Item sword = FeatureTests.Named(game, "Iron Sword"), helm = game.Give("Helm_Iron");
             sword.effects[ActivationType.Primary].Add(new EffectData { buffType = EffectType.Strength, value = 2, activationType = ActivationType.Primary });
             helm.effects[ActivationType.Primary] = new List<EffectData> { new EffectData { buffType = EffectType.Strength, value = -7, activationType = ActivationType.Primary } };
-            JobTests.Put(game, 1, sword);
-            JobTests.Put(game, 2, helm);
+            FeatureTests.Put(game, 1, sword);
+            FeatureTests.Put(game, 2, helm);
             game.ClickElement("Slot3");
             Assert.DoesNotContain(sword.effects[ActivationType.Primary], e => e.buffType == EffectType.Strength);
             Assert.Contains(sword, game.Player.inventory);
@@ -46,15 +46,15 @@ namespace Tests
         {
             using TestGame game = new TestGame();
             game.OpenAnvil();
-            Item axe = JobTests.Named(game, "War Axe");
-            JobTests.Put(game, 1, axe);
-            JobTests.Put(game, 2, JobTests.Named(game, "Ruby Ring"));
+            Item axe = FeatureTests.Named(game, "War Axe");
+            FeatureTests.Put(game, 1, axe);
+            FeatureTests.Put(game, 2, FeatureTests.Named(game, "Ruby Ring"));
             game.Status.gold = 100;
             game.ClickElement("Slot3");
             Assert.Contains("ANVIL_FORGE: refused", game.Output);
             Assert.Equal(100u, game.Status.gold);
             Assert.Equal(5, game.File.anvils.Single().usesLeft);
-            Assert.Equal(0, JobTests.Lines(axe, EffectType.Magic));
+            Assert.Equal(0, FeatureTests.Lines(axe, EffectType.Magic));
             Assert.Equal("War Axe", game.Text("Name1"));
         }
 

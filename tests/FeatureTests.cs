@@ -1,5 +1,5 @@
 /*
- * One test per job of the plug-in, each through the example host: the plug-in's Awake and
+ * One test per feature of the plug-in, each through the example host: the plug-in's Awake and
  * patches, frames through Player.Update, clicks and drags through the EventSystem.
  */
 using System.IO;
@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class JobTests
+    public class FeatureTests
     {
         internal static Item Named(TestGame game, string name) { return game.Player.inventory.First(i => i.itemBaseName == name); }
         internal static int Lines(Item item, EffectType type) { return item.effects[ActivationType.Primary].Where(e => e.buffType == type).Sum(e => e.value); }
