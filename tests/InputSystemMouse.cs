@@ -1,7 +1,7 @@
 /*
  * A test's Input System mouse, in the shape the plug-in looks up by name: Mouse.current, whose
- * position is a control read through ReadValue (its x and y are controls too), and a left button
- * that answers from the stand-in's legacy Input. Null outside the test that sets it.
+ * position is a control read through ReadValue, and a left button that answers from the stand-in's
+ * legacy Input. Null outside the test that sets it.
  */
 namespace UnityEngine.InputSystem
 {
@@ -15,12 +15,8 @@ namespace UnityEngine.InputSystem
     public sealed class Vector2Control
     {
         public Vector2 Value;
-        public AxisControl x { get; } = new AxisControl();
-        public AxisControl y { get; } = new AxisControl();
         public Vector2 ReadValue() { return Value; }
     }
-
-    public sealed class AxisControl { }
 
     public sealed class ButtonControl
     {
